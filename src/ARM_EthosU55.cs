@@ -562,6 +562,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                         break;
                     case CommandOpcode.OpDmaStart:
                         IssueDmaTransfer();
+                        if(commandParseError.Value) return;
                         break;
                     case CommandOpcode.OpPool:
                         if(!ExecutePool(parameter))
@@ -1156,9 +1157,11 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             ;
 
             Registers.Lock.Define(this)
-                .WithValueField(0, 32, out lockValue, writeCallback: (value, _) =>
+                .WithValueField(0, 32, out lockValue, writeCallback: (previous, value) =>
                 {
-                    if(value == 0 || lockValue.Value == 0) lockValue.Value = value;
+                    // The field already holds the written value: a nonzero write while held puts
+                    // the held value back.
+                    if(value != 0 && previous != 0) lockValue.Value = previous;
                 }, name: "LOCK");
 
             // Coresight ID
