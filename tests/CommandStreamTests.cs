@@ -34,10 +34,10 @@ namespace Tests
         [Fact]
         public void RejectsBadStreams()
         {
-            AssertRejected(0, npu => Submit(npu, (uint)Npu.StreamAddress + 4, 4));
-            AssertRejected(0, npu => Submit(npu, (uint)Npu.StreamAddress, 0));
-            AssertRejected(0, npu => Submit(npu, (uint)Npu.StreamAddress, 0x10004));
-            AssertRejected(0, npu => Submit(npu, (uint)Npu.StreamAddress, 6));
+            AssertRejected(0, npu => npu.Submit((uint)Npu.StreamAddress + 4, 4));
+            AssertRejected(0, npu => npu.Submit((uint)Npu.StreamAddress, 0));
+            AssertRejected(0, npu => npu.Submit((uint)Npu.StreamAddress, 0x10004));
+            AssertRejected(0, npu => npu.Submit((uint)Npu.StreamAddress, 6));
             AssertRejected(4, npu => npu.Run(Npu.Cmd0(SetIfmRegion), new[] { 0x400u }, Npu.Cmd0(Npu.OpStop)));
             AssertRejected(4, npu => npu.Run(Npu.Cmd0(SetIfmRegion), new[] { 0x4000u }));
             AssertRejected(0, npu => npu.Run(Npu.Cmd0(0x7), Npu.Cmd0(Npu.OpStop)));
@@ -77,14 +77,6 @@ namespace Tests
             Assert.Equal(queueRead, npu.Read(Npu.QueueRead));
             Assert.Equal(irqRaised, npu.Model.IRQ.IsSet);
             Assert.Equal(expected, npu.Run(Npu.Cmd0(Npu.OpStop)));
-        }
-
-        private static uint Submit(Npu npu, uint queueBase, uint queueSize)
-        {
-            npu.Write(Npu.QueueBase0, queueBase);
-            npu.Write(Npu.QueueSize, queueSize);
-            npu.Write(Npu.Command, 1);
-            return npu.Read(Npu.Status);
         }
 
         private const long QueueConfig = 0x1C;

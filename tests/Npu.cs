@@ -35,8 +35,14 @@ namespace Tests
         {
             var words = commands.SelectMany(command => command).ToArray();
             Bus.WriteBytes(words.SelectMany(BitConverter.GetBytes).ToArray(), StreamAddress);
-            Write(QueueBase0, (uint)StreamAddress);
-            Write(QueueSize, (uint)words.Length * 4);
+            return Submit((uint)StreamAddress, (uint)words.Length * 4);
+        }
+
+        /// <summary>Sets QBASE and QSIZE, writes CMD bit 0 and returns STATUS.</summary>
+        public uint Submit(uint queueBase, uint queueSize)
+        {
+            Write(QueueBase0, queueBase);
+            Write(QueueSize, queueSize);
             Write(Command, 1);
             return Read(Status);
         }
