@@ -565,9 +565,19 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                         if(commandParseError.Value) return;
                         break;
                     case CommandOpcode.OpPool:
-                        if(!ExecutePool(parameter))
+                        try
                         {
-                            ParseError("POOL operation failed");
+                            if(!ExecutePool(parameter))
+                            {
+                                ParseError("POOL operation failed");
+                                return;
+                            }
+                        }
+                        // Out-of-bounds IFM reads, element width code 3 and checked overflows
+                        // throw; they fail the pool as well.
+                        catch(Exception exception) when(exception is InvalidOperationException || exception is OverflowException)
+                        {
+                            ParseError($"POOL operation failed: {exception.Message}");
                             return;
                         }
                         break;
@@ -820,16 +830,17 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
 
         private uint GetTensorValue(long row, long column, long channel, bool input, byte[] bytes)
         {
-            var rawOffset = (int)GetTensorAddress(row, column, channel, input);
+            var rawOffset = GetTensorAddress(row, column, channel, input);
 
             var length = GetElementByteLength(input);
-            if(rawOffset + length > bytes.Length) throw new InvalidOperationException($"Out of bounds address: {row} {column} {channel} {input}, {bytes.Length} {rawOffset}");
+            // Checks both ends, as WriteAccumulator does, before the offset is narrowed to int.
+            if(rawOffset < 0 || rawOffset > bytes.Length - length) throw new InvalidOperationException($"Out of bounds address: {row} {column} {channel} {input}, {bytes.Length} {rawOffset}");
 
             switch(length)
             {
             case 1: return bytes[rawOffset];
-            case 2: return BitConverter.ToUInt16(bytes, rawOffset);
-            case 4: return BitConverter.ToUInt32(bytes, rawOffset);
+            case 2: return BitConverter.ToUInt16(bytes, (int)rawOffset);
+            case 4: return BitConverter.ToUInt32(bytes, (int)rawOffset);
             default: throw new System.Diagnostics.UnreachableException();
             }
         }

@@ -87,9 +87,15 @@ namespace Tests
         {
             var settings = new[] { Shape(true, 2, 1, 1), Shape(false, 1, 1, 1), Kernel(2, 1, 1, 1) };
             var untouched = new byte[] { 0xAA };
-            foreach(var (mode, precision) in new (ushort, ushort)[] { (3, GlobalScale), (AverageMode, 0), (AverageMode, GlobalScale | 3 << 14) })
+            // Then an IFM X stride of -1, and an average of two unsigned 32-bit 0xFFFFFFFF whose
+            // sum times 2^31 overflows.
+            var unsigned32 = Shape(true, 2, 1, 1, 4).Concat(Npu.Cmd0(SetIfmPrecision, 2 << 2))
+                .Concat(Npu.Cmd0(SetOfmPrecision, GlobalScale)).Concat(Npu.Cmd1(SetOfmScale, 0x80000000, 32)).ToArray();
+            foreach(var (mode, setting) in new (ushort, uint[])[] { (3, Npu.Cmd0(SetOfmPrecision, GlobalScale)), (AverageMode, Npu.Cmd0(SetOfmPrecision, 0)),
+                (AverageMode, Npu.Cmd0(SetOfmPrecision, GlobalScale | 3 << 14)), (MaxMode, Npu.Cmd1(SetIfmStrideX, 0xFFFFFFFF, 0xFFFF)),
+                (AverageMode, unsigned32) })
             {
-                var (status, output) = Pool(mode, new byte[] { 1, 2 }, 1, settings.Append(Npu.Cmd0(SetOfmPrecision, precision)).ToArray());
+                var (status, output) = Pool(mode, Enumerable.Repeat((byte)0xFF, 8).ToArray(), 1, settings.Append(setting).ToArray());
                 Assert.Equal(Npu.ParseError, status);
                 Assert.Equal(untouched, output);
             }
