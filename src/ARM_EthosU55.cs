@@ -508,8 +508,8 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
 
                 var isCmd0 = encodedCommand == Cmd0Encoding;
                 // CMD0 takes 1 word and CMD1 takes 2 words, so commandLength is 4 or 8 bytes.
-                var previousCommandLengthInBytes = isCmd0 ? 1 : 2;
-                var commandLength = previousCommandLengthInBytes * sizeof(uint);
+                var commandLengthInWords = isCmd0 ? 1 : 2;
+                var commandLength = commandLengthInWords * sizeof(uint);
                 // Keeps the payload read of a CMD1 in the last word of the stream inside the
                 // buffer.
                 if(queueReadOffset.Value + (ulong)commandLength > (ulong)commandStream.Length)
@@ -653,15 +653,15 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             // The extra term only applies when the shift exceeds 31 - doubleRoundShift. With
             // doubleRoundShift 0 and shift 35 it is 2^30, so DoubleSymmetric adds 2^34 + 2^30 for
             // a non-negative acc.
-            var extraRamount = shift > 31 - doubleRoundShift ? BigInteger.One << 30 - doubleRoundShift : BigInteger.Zero;
+            var extraRoundAmount = shift > 31 - doubleRoundShift ? BigInteger.One << 30 - doubleRoundShift : BigInteger.Zero;
             switch(mode)
             {
             case RoundingMode.DoubleSymmetric:
-                roundAmount += acc >= 0 ? extraRamount : -extraRamount;
+                roundAmount += acc >= 0 ? extraRoundAmount : -extraRoundAmount;
                 goto case RoundingMode.Natural;
 
             case RoundingMode.DoubleAsymmetric:
-                roundAmount += extraRamount;
+                roundAmount += extraRoundAmount;
                 goto case RoundingMode.Natural;
 
             // For a negative acc, adding 2^shift - 1 before the flooring shift makes the result
@@ -774,7 +774,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         {
             if(!TryRescale(accumulator, rescaleMode, validCount, out var output)) return false;
 
-            var offset = GetTensorAddress(row, column, channel, false);
+            var offset = GetTensorOffset(row, column, channel, false);
             var byteLength = GetElementByteLength(false);
             // Checks both ends so that negative strides or oversized strides cannot write outside
             // the buffer.
@@ -809,10 +809,10 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         }
 
         /// <summary>
-        /// Returns a byte offset relative to the tensor base, not a bus address. Strides are
-        /// signed, so the result can be negative.
+        /// Returns a byte offset relative to the tensor base. Strides are signed, so the result can
+        /// be negative.
         /// </summary>
-        private long GetTensorAddress(long row, long column, long channel, bool input)
+        private long GetTensorOffset(long row, long column, long channel, bool input)
         {
             var (columnStride, rowStride, channelStride) = GetTensorStrides(input);
 
@@ -830,7 +830,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
 
         private uint GetTensorValue(long row, long column, long channel, bool input, byte[] bytes)
         {
-            var rawOffset = GetTensorAddress(row, column, channel, input);
+            var rawOffset = GetTensorOffset(row, column, channel, input);
 
             var length = GetElementByteLength(input);
             // Checks both ends, as WriteAccumulator does, before the offset is narrowed to int.
@@ -952,7 +952,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         /// bits 9..10. Each is stored minus one, so it ranges 1..8. Example: X high bits 1 and low
         /// bit 1 give (1 &lt;&lt; 1 | 1) + 1 = 4.
         /// </summary>
-        private (int Width, int Height) GetKernelStrides()
+        private (int X, int Y) GetKernelStrides()
         {
             var strideXLsb = BitHelper.GetValue(commandRegisters.KernelStride, 0, 1);
             var strideYLsb = BitHelper.GetValue(commandRegisters.KernelStride, 1, 1);
@@ -999,7 +999,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             var (outputWidth, outputHeight, outputDepth) = GetTensorDimensions(false);
             // Bit 0 of IFM precision selects signed decoding.
             bool inputSigned = BitHelper.GetBits(commandRegisters.IfmPrecision)[0];
-            int inputLength = GetElementByteLength(true);
+            int inputElementLength = GetElementByteLength(true);
 
             // Top and left padding take the low 15 bits of their registers, right and bottom the
             // full 16.
@@ -1032,7 +1032,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                     for(var inputChannel = 0; inputChannel < inputDepth; ++inputChannel)
                     {
                         var raw = GetTensorValue(outputY, outputX, inputChannel, true, inputBytes);
-                        var value = DecodeTensorValue(raw, inputLength, inputSigned);
+                        var value = DecodeTensorValue(raw, inputElementLength, inputSigned);
                         accumulator += value;
                     }
                 }
@@ -1056,14 +1056,14 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
 
                         ++validCount;
                         var raw = GetTensorValue(inputY, inputX, inputChannel, true, inputBytes);
-                        var value = DecodeTensorValue(raw, inputLength, inputSigned);
+                        var value = DecodeTensorValue(raw, inputElementLength, inputSigned);
                         // checked makes an overflowing average sum throw OverflowException rather
                         // than wrap.
                         accumulator = mode == PoolMode.Max ? Math.Max(accumulator, value) : checked(accumulator + value);
                     }
                 }
 
-                var offset = GetTensorAddress(outputY, outputX, outputChannel, false);
+                var offset = GetTensorOffset(outputY, outputX, outputChannel, false);
 
                 // Average without padding always has the full kernel of taps and uses the OFM
                 // scale registers. With padding, the divisor has to come from the per-output count
@@ -1134,14 +1134,14 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 .WithEnumField<DoubleWordRegister, SecurityLevel>(1, 1, out pendingSecurityLevel, name: "pending_CSL")
                 .WithEnumField<DoubleWordRegister, PrivilegeLevel>(0, 1, out pendingPrivilegeLevel, name: "pending_CPL")
                 .WithReservedBits(2, 30)
-                .WithWriteCallback((a, b) => SoftReset())
+                .WithWriteCallback((_, __) => SoftReset())
             ;
 
             Registers.QueueBase0.Define(this)
-                .WithValueField(0, 32, out queueBase0, writeCallback: (a, b) => QueueUpdated(), name: "QBASE0");
+                .WithValueField(0, 32, out queueBase0, writeCallback: (_, __) => QueueUpdated(), name: "QBASE0");
 
             Registers.QueueBase1.Define(this)
-                .WithValueField(0, 32, out queueBase1, writeCallback: (a, b) => QueueUpdated(), name: "QBASE1");
+                .WithValueField(0, 32, out queueBase1, writeCallback: (_, __) => QueueUpdated(), name: "QBASE1");
 
             Registers.QueueRead.Define(this)
                 .WithValueField(0, 32, out queueReadOffset, FieldMode.Read, name: "QREAD");
@@ -1150,7 +1150,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 .WithValueField(0, 32, name: "QCONFIG");
 
             Registers.QueueSize.Define(this)
-                .WithValueField(0, 32, out queueSize, writeCallback: (a, b) => QueueUpdated(), name: "QSIZE");
+                .WithValueField(0, 32, out queueSize, writeCallback: (_, __) => QueueUpdated(), name: "QSIZE");
 
             Registers.Protection.Define(this)
                 .WithReservedBits(2, 30)
