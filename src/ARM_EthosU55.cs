@@ -412,8 +412,8 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
 
             // Each region uses two 32-bit BASEP registers, the odd one holding the high word.
             // Region 3 uses BASEP7:BASEP6.
-            var sourceBase = (ulong)basePointers[2 * sourceRegion + 1].Value << 32 | basePointers[2 * sourceRegion].Value;
-            var destinationBase = (ulong)basePointers[2 * destinationRegion + 1].Value << 32 | basePointers[2 * destinationRegion].Value;
+            var sourceBase = basePointers[2 * sourceRegion + 1].Value << 32 | basePointers[2 * sourceRegion].Value;
+            var destinationBase = basePointers[2 * destinationRegion + 1].Value << 32 | basePointers[2 * destinationRegion].Value;
 
             // Rejects base + offset sums that would wrap past 2^64.
             if(sourceBase > ulong.MaxValue - sourceOffset || destinationBase > ulong.MaxValue - destinationOffset)
@@ -531,7 +531,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                     // operations.
                     if(opcode >= 0x100)
                     {
-                        if(!SetRegister((CommandOpcode)(ushort)opcode, parameter))
+                        if(!SetRegister((CommandOpcode)opcode, parameter))
                         {
                             ParseError($"Unknown CMD0 SET opcode +0x{opcode:X}");
                             return;
@@ -539,7 +539,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                         continue;
                     }
 
-                    var commandOpcode = (CommandOpcode)(ushort)opcode;
+                    var commandOpcode = (CommandOpcode)opcode;
                     switch(commandOpcode)
                     {
                     case CommandOpcode.OpDmaWait:
@@ -603,7 +603,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
 
                     this.Log(LogLevel.Noisy, "U55 CMD1 at 0x{0:X}: opcode=0x{1:X}, parameter=0x{2:X}, payload=0x{3:X8}", queueReadOffset.Value, opcode, parameter, payload);
 
-                    if(!SetPayloadRegister((PayloadCommandOpcode)(ushort)opcode, payload, parameter))
+                    if(!SetPayloadRegister((PayloadCommandOpcode)opcode, payload, parameter))
                     {
                         ParseError($"Unknown CMD1 opcode +0x{opcode:X}");
                         return;
@@ -825,7 +825,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 rawChannelOffset = (channel / 16) * channelStride + (channel % 16) * GetElementByteLength(input);
             }
 
-            return (long)(rawChannelOffset + row * rowStride + column * columnStride);
+            return rawChannelOffset + row * rowStride + column * columnStride;
         }
 
         private uint GetTensorValue(long row, long column, long channel, bool input, byte[] bytes)
@@ -882,7 +882,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 return false;
             }
 
-            var basePointer = ((ulong)basePointers[2 * region + 1].Value << 32) | basePointers[2 * region].Value;
+            var basePointer = (basePointers[2 * region + 1].Value << 32) | basePointers[2 * region].Value;
             // Rejects base + offset sums that would wrap past 2^64.
             if(basePointer > ulong.MaxValue - offset)
             {
@@ -1008,7 +1008,6 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             int paddingBottom = BitHelper.GetValue(commandRegisters.IfmPadBottom, 0, 16);
             int paddingRight = BitHelper.GetValue(commandRegisters.IfmPadRight, 0, 16);
             bool hasPadding = paddingTop != 0 || paddingLeft != 0 || paddingBottom != 0 || paddingRight != 0;
-            int outputLength = GetElementByteLength(false);
 
             this.Log(LogLevel.Debug, "POOL configuration: kernel={0}x{1}, stride={2}x{3}, dilation={4}x{5}, output={6}x{7}x{8}, pad={9},{10},{11},{12}, mode={13}",
                 kernelWidth, kernelHeight, kernelStrideX, kernelStrideY, kernelDilationX, kernelDilationY,
@@ -1062,8 +1061,6 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                         accumulator = mode == PoolMode.Max ? Math.Max(accumulator, value) : checked(accumulator + value);
                     }
                 }
-
-                var offset = GetTensorOffset(outputY, outputX, outputChannel, false);
 
                 // Average without padding always has the full kernel of taps and uses the OFM
                 // scale registers. With padding, the divisor has to come from the per-output count
