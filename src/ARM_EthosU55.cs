@@ -1187,7 +1187,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             Registers.ComponentId3.Define(this, 0xB1);
 
             // DMA registers
-            Registers.BasePointer0.DefineMany(this, 16, (register, index) =>
+            Registers.BasePointer0.DefineMany(this, BasePointerCount, (register, index) =>
                     register.WithValueField(0, 32, out basePointers[index], FieldMode.Read | FieldMode.Write, name: $"BASEP{index}"), 0x4
             );
         }
